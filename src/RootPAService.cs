@@ -1,6 +1,7 @@
 using System;
 using System.ServiceModel;
 using System.Runtime.InteropServices;
+using System.Linq;
 using System.Threading;
 using System.ServiceProcess;
 using System.Reflection;
@@ -305,6 +306,117 @@ namespace RootPaApp
 			// Shutdown only writes log entries and does not close serviceHost itself.
 			base.OnShutdown();
 
+		}
+	}
+
+	/// <summary>
+	/// One instance serves each client session; the lock is held by one session at a time.
+	/// </summary>
+	public class RootPAService : RootPAServiceIfc
+	{
+		private static RootPAService lockHolder = null;
+
+		private static CommandResult ToResult(int ret)
+		{
+			return Enum.IsDefined(typeof(CommandResult), ret) ? (CommandResult)ret : CommandResult.ROOTPA_ERROR_INTERNAL;
+		}
+
+		// the state of T that has the device state's name, else otherwise
+		private static T ToState<T>(int mcState, T otherwise) where T : struct
+		{
+			T state;
+			string name = ((mcContainerState_t)mcState).ToString().Replace("MC_CONT_STATE_", "");
+			return Enum.IsDefined(typeof(T), name) && Enum.TryParse(name, out state) ? state : otherwise;
+		}
+
+		public CommandResult isRootContainerRegistered(out bool result)
+		{
+			mcContainerState_t state;
+			CommandResult ret = ToResult(McApi.getRootContainerState(out state));
+			result = ret == CommandResult.ROOTPA_OK && state != mcContainerState_t.MC_CONT_STATE_UNREGISTERED;
+			return ret;
+		}
+
+		public CommandResult isSPContainerRegistered(uint spid, out bool result)
+		{
+			SPContainerState state;
+			CommandResult ret = getSPContainerState(spid, out state);
+			result = ret == CommandResult.ROOTPA_OK && state != SPContainerState.DOES_NOT_EXIST;
+			return ret;
+		}
+
+		public CommandResult getVersion(out mcVersionInfo_t version)
+		{
+			return ToResult(McApi.getVersion(out version));
+		}
+
+		public CommandResult getDeviceId(out byte[] suid)
+		{
+			mcSuid_t id;
+			CommandResult ret = ToResult(McApi.getSuid(out id));
+			suid = ret == CommandResult.ROOTPA_OK ? BitConverter.GetBytes(id.sipId).Concat(id.suidData.data).ToArray() : null;
+			return ret;
+		}
+
+		public CommandResult acquireLock()
+		{
+			RootPAService holder = Interlocked.CompareExchange(ref lockHolder, this, null);
+			return holder == null || holder == this ? CommandResult.ROOTPA_OK : CommandResult.ROOTPA_ERROR_LOCK;
+		}
+
+		public CommandResult releaseLock()
+		{
+			return Interlocked.CompareExchange(ref lockHolder, null, this) == this ? CommandResult.ROOTPA_OK : CommandResult.ROOTPA_ERROR_LOCK;
+		}
+
+		public CommandResult executeCmpCommands(CmpCommand[] commands, out CmpCommand[] responses)
+		{
+			return ToResult(McApi.executeCmpCommands(commands, out responses));
+		}
+
+		// each step comes back to the calling session; a trustlet that the Service Enabler hands out as well
+		public CommandResult doProvisioning(uint spid)
+		{
+			RootPAServiceCallbackIfc callback = OperationContext.Current.GetCallbackChannel<RootPAServiceCallbackIfc>();
+			return ToResult(McApi.provision(spid, (state, error, tltInfo) =>
+			{
+				if (state == ProvisioningState.PROVISIONING_STATE_INSTALL_TRUSTLET)
+				{
+					tltInfo_t tlt = (tltInfo_t)Marshal.PtrToStructure(tltInfo, typeof(tltInfo_t));
+					byte[] trustlet = new byte[tlt.trustletSize];
+					Marshal.Copy(tlt.trustletP, trustlet, 0, trustlet.Length);
+					callback.FeedbackTrustlet(trustlet);
+				}
+				else
+				{
+					callback.NotifyProvisioningState(state, error);
+				}
+			}));
+		}
+
+		// the container's state and its trustlets' as the client reads them
+		public CommandResult getSPContainerStructure(uint spid, out SpContainerStructure cs)
+		{
+			CommandResult ret = ToResult(McApi.getSpContainerStructure(spid, out cs));
+			cs.state = cs.state == (int)mcContainerState_t.MC_CONT_STATE_UNREGISTERED ? (int)SPContainerState.DOES_NOT_EXIST : (int)ToState(cs.state, SPContainerState.UNDEFINED);
+			for (int i = 0; i < cs.nbrOfTlts; i++)
+			{
+				cs.tltContainers[i].state = (int)ToState(cs.tltContainers[i].state, TrustletContainerState.UNDEFINED);
+			}
+			return ret;
+		}
+
+		public CommandResult getSPContainerState(uint spid, out SPContainerState state)
+		{
+			SpContainerStructure cs;
+			CommandResult ret = getSPContainerStructure(spid, out cs);
+			state = (SPContainerState)cs.state;
+			return ret;
+		}
+
+		public CommandResult SetSEaddress(string address)
+		{
+			return ToResult(McApi.setSeAddress(address));
 		}
 	}
 }
