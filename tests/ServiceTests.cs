@@ -74,7 +74,8 @@ namespace RootPaApp.Tests
 		[Fact]
 		public void Started_service_logs_and_accepts_a_session()
 		{
-			string log = File.ReadAllText(new DependencyInstallation().getSystemRoot() + "RootPA Logs/RootPA.log");
+			string logFile = new DependencyInstallation().getSystemRoot() + "RootPA Logs/RootPA.log", log = File.ReadAllText(logFile);
+			Assert.True(File.GetLastWriteTime(logFile) > Process.GetCurrentProcess().StartTime);
 			Assert.Contains("START", log);
 			Assert.Contains("RootPA Assembly Version", log);
 			Assert.Contains("EXECUTING", log);
