@@ -208,6 +208,8 @@ namespace RootPaApp
 	class RootPaWindowsService : ServiceBase
 	{
 		private Thread _myThread;
+		// set by OnStop, so that a stop during the start delay ends startThread before it installs or opens a host
+		private readonly ManualResetEvent _stopping = new ManualResetEvent(false);
 		public ServiceHost serviceHost = null;
 
 		public static ServiceBase thisService = null;
@@ -245,7 +247,10 @@ namespace RootPaApp
 		public void startThread()
 		{
 			// delay this thread to let the environment finish loading before writing any logs/events
-			Thread.Sleep(40000);
+			if (_stopping.WaitOne(40000))
+			{
+				return;
+			}
 
 			// If a host is left over from an earlier start, it is closed before a new one is made.
 			if (serviceHost != null)
@@ -290,6 +295,12 @@ namespace RootPaApp
 		protected override void OnStop()
 		{
 			Log.d("Closing Session");
+			_stopping.Set();
+			// A start thread already past its delay is let finish, so the host it opens is closed here.
+			if (_myThread != null && _myThread != Thread.CurrentThread)
+			{
+				_myThread.Join();
+			}
 			if (serviceHost != null)
 			{
 				serviceHost.Close();
