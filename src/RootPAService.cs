@@ -238,8 +238,7 @@ namespace RootPaApp
 		/// </summary>
 		protected override void OnStart(string[] args)
 		{
-			ThreadStart myThreadStarter = new ThreadStart(startThread);
-			_myThread = new Thread(myThreadStarter);
+			_myThread = new Thread(startThread);
 
 			_myThread.Start();
 		}
