@@ -257,19 +257,19 @@ namespace RootPaApp
 				serviceHost.Close();
 			}
 
-			DependencyInstallation DependencyInstallation = new DependencyInstallation();
+			DependencyInstallation dependencyInstallation = new DependencyInstallation();
 
 			// Version Info
 			System.Version assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
 			// The log directory is set before the first Log.d, so every entry, including the
 			// version line, goes under the system root.
-			Log.SetLogDir(DependencyInstallation.getSystemRoot() + "RootPA Logs");
+			Log.SetLogDir(dependencyInstallation.getSystemRoot() + "RootPA Logs");
 			Log.d("-------------------- START --------------------");
 			Log.d("RootPA Assembly Version " + assemblyVersion.ToString());
 			// Dependencies are installed before the host opens, so no client can connect before
 			// setup has finished.
-			DependencyInstallation.DoInstallation();
+			dependencyInstallation.DoInstallation();
 
 			Log.d("------------------ EXECUTING ------------------");
 			Log.d("Starting Session");
