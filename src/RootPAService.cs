@@ -73,10 +73,10 @@ namespace RootPaApp
 		CommandResult isSPContainerRegistered(uint spid, out bool result);
 
 		[System.ServiceModel.OperationContract]
-		CommandResult getVersion([OutAttribute()] out mcVersionInfo_t version);
+		CommandResult getVersion(out mcVersionInfo_t version);
 
 		[System.ServiceModel.OperationContract]
-		CommandResult getDeviceId([OutAttribute()] out byte[] suid);
+		CommandResult getDeviceId(out byte[] suid);
 
 		[System.ServiceModel.OperationContract]
 		CommandResult acquireLock();
@@ -85,16 +85,16 @@ namespace RootPaApp
 		CommandResult releaseLock();
 
 		[System.ServiceModel.OperationContract]
-		CommandResult executeCmpCommands(CmpCommand[] commands, [OutAttribute()] out CmpCommand[] responses);
+		CommandResult executeCmpCommands(CmpCommand[] commands, out CmpCommand[] responses);
 
 		[System.ServiceModel.OperationContract]
 		CommandResult doProvisioning(uint spid);
 
 		[System.ServiceModel.OperationContract]
-		CommandResult getSPContainerStructure(uint spid, [OutAttribute()] out SpContainerStructure cs);
+		CommandResult getSPContainerStructure(uint spid, out SpContainerStructure cs);
 
 		[System.ServiceModel.OperationContract]
-		CommandResult getSPContainerState(uint spid, [OutAttribute()] out SPContainerState state);
+		CommandResult getSPContainerState(uint spid, out SPContainerState state);
 
 		[System.ServiceModel.OperationContract]
 		CommandResult SetSEaddress(string address);
